@@ -1,0 +1,5 @@
+using IxleDex.Utilities;
+
+namespace IxleDex.ViewModels
+{
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Threading;
+using IxleDex.ViewModels.Modals;
+namespace IxleDex.Views {
+    public partial class CreateNewProjectView {
+        public CreateNewProjectView() {
+            InitializeComponent();
+
+            var dispatchTimer = new DispatcherTimer();
+            dispatchTimer = new DispatcherTimer(new TimeSpan(1000000), DispatcherPriority.Normal, delegate {
+                DisplayProjectTitle.Focus();
+                dispatchTimer.Stop();
+            }, Dispatcher.CurrentDispatcher);
+            dispatchTimer.Start();
+        }
+    }
+}
