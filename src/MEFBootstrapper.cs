@@ -28,7 +28,7 @@ namespace IxleDex
 
             CompositionBatch batch = new CompositionBatch();
             batch.AddExportedValue<IWindowManager>(new LanteniaWindow());
-            batch.AddExportedValue<IEventAggregator>(new EventAggregator());
+            batch.AddExportedValue<IEventAggregator>(Utilities.Events.Manager);
             batch.AddExportedValue<CompositionContainer>(container);
             container.Compose(batch);
         }

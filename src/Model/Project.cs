@@ -10,7 +10,7 @@ using IxleDex.Utilities;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.IO.Compression;
-using IxleDex.Utilities.JSONUtils;
+using static IxleDex.Utilities.JSONUtils;
 using System.Timers;
 using System.Diagnostics;
 using Struct_Project = IxleDex.Utilities.JSONUtils.Project;
@@ -110,7 +110,7 @@ namespace IxleDex.Model {
             Database.Prepare(() => {
                 Database.RetrieveProjects((List<Project> projects) => {
                     AllProjects = new BindableCollection<Project>(projects);
-                    AllProjects.Sort();
+                    AllProjects = new BindableCollection<Project>(AllProjects.OrderBy(x => x));
                     lambda();
                 });
             });
@@ -227,7 +227,7 @@ namespace IxleDex.Model {
                 ModifiedDate = DateTime.Now.ToUniversalTime();
                 Database.UpdateProject(this);
                 if (this != AllProjects[0]) {
-                    AllProjects.Sort();
+                    AllProjects = new BindableCollection<Project>(AllProjects.OrderBy(x => x));
                     EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.SaveProjectFinished);
                 }
                 DatabaseError.CheckForErrors();
@@ -270,7 +270,7 @@ namespace IxleDex.Model {
         }
         private void SaveRecords() {
             if (this != AllProjects[0]) {
-                AllProjects.Sort();
+                AllProjects = new BindableCollection<Project>(AllProjects.OrderBy(x => x));
             }
             if (Record.ImportedRecords.Count > 0) {
                 Task.Factory.StartNew(() => {

@@ -52,12 +52,12 @@ namespace IxleDex.Utilities
 
                 records.Add(new Model.Record(
                         version: Model.Record.CurrentVersion,
-                        dateTime: dateTime,
-                        lane: lane,
-                        reliability: reliability,
+                        date: dateTime,
+                        encodedOffset: lane,
+                        tenthSecond: reliability,
                         direction: direction,
-                        speedCaptured: speedCaptured,
-                        speedCalibrated: speedCaptured,
+                        speed: speedCaptured,
+                        projectSpeed: speedCaptured,
                         measurement: measurement,
                         vehicle: vehicle
                     ));

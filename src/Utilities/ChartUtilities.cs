@@ -50,5 +50,15 @@ namespace IxleDex.Utilities
             RadCartesianChart chart = target as RadCartesianChart;
             chart.HorizontalAxis = (CartesianAxis)args.NewValue;
         }
+
+        private static void OnMajorTickIntervalChanged(DependencyObject target, DependencyPropertyChangedEventArgs args)
+        {
+            RadCartesianChart chart = target as RadCartesianChart;
+            CategoricalAxis axis = chart.HorizontalAxis as CategoricalAxis;
+            if (axis != null)
+            {
+                axis.MajorTickInterval = (int)args.NewValue;
+            }
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using Caliburn.Micro;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 using Microsoft.Win32;
 
 namespace IxleDex.ViewModels

@@ -2,8 +2,8 @@ using System.ComponentModel.Composition;
 using Caliburn.Micro;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Date;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Date;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

@@ -10,8 +10,7 @@ using System.Windows.Controls;
 using IxleDex.Utilities;
 using System.Windows.Media.Animation;
 using IxleDex.Model;
-using IxleDex.Data;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 using System.Windows.Threading;
 using System.Diagnostics.Tracing;
 

@@ -4,9 +4,9 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using Caliburn.Micro;
 using Microsoft.Win32;
-using IxleDex.Model.Project;
+using static IxleDex.Model.Project;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

@@ -2,7 +2,7 @@ using System.ComponentModel.Composition;
 using Caliburn.Micro;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

@@ -6,7 +6,7 @@ using System.Timers;
 using Caliburn.Micro;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

@@ -7,7 +7,7 @@ using Caliburn.Micro;
 using NodaTime;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 
 namespace IxleDex.ViewModels
 {

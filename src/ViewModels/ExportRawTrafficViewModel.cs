@@ -1,9 +1,9 @@
 using System;
 using System.ComponentModel.Composition;
 using Caliburn.Micro;
-using IxleDex.Model.Project;
+using static IxleDex.Model.Project;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 using IxleDex.Utilities.Modals;
 
 namespace IxleDex.ViewModels

@@ -5,7 +5,7 @@ using Caliburn.Micro;
 using NodaTime;
 using IxleDex.Model;
 using IxleDex.Utilities;
-using IxleDex.Utilities.Events;
+using static IxleDex.Utilities.Events;
 using Telerik.Windows.Controls;
 using Screen = Caliburn.Micro.Screen;
 

@@ -58,8 +58,8 @@ namespace IxleDex.ViewModels
                     // Send the project the load request
                     // Report On Fail
                     value.Activate(
-                        activateInBackground: false,
-                        continuationOnFail: () =>
+                        forceActivation: false,
+                        lambda: () =>
                         {
                             NotifyOfPropertyChange(() => SelectedProject);
                         });

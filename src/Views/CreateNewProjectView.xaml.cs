@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Threading;
-using IxleDex.ViewModels.Modals;
 namespace IxleDex.Views {
     public partial class CreateNewProjectView {
         public CreateNewProjectView() {

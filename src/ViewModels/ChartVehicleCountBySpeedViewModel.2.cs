@@ -1,5 +1,0 @@
-using IxleDex.Utilities;
-
-namespace IxleDex.ViewModels
-{
-}

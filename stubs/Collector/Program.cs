@@ -1,0 +1,2 @@
+// placeholder
+static class Program { static void Main() { } }
