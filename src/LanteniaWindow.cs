@@ -35,6 +35,19 @@ namespace IxleDex
                 win.WindowState = Utilities.UserSettings.Settings.WindowState;
             }
 
+            win.Closing += (sender, e) =>
+            {
+                if (win.WindowState == WindowState.Normal)
+                {
+                    Utilities.UserSettings.Settings.WindowWidth = win.Width;
+                    Utilities.UserSettings.Settings.WindowHeight = win.Height;
+                    Utilities.UserSettings.Settings.WindowTop = win.Top;
+                    Utilities.UserSettings.Settings.WindowLeft = win.Left;
+                }
+                Utilities.UserSettings.Settings.WindowState = win.WindowState;
+                Utilities.UserSettings.Save();
+            };
+
             return win;
         }
     }
