@@ -56,6 +56,7 @@ namespace Caliburn.Micro
                 return;
             element.DataContext = viewModel;
             (viewModel as Screen)?.AttachView(view);
+            ApplyConventions(viewModel, element);
         }
     }
 

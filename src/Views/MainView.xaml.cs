@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace IxleDex.Views
+{
+    public partial class MainView : UserControl
+    {
+        public MainView()
+        {
+            InitializeComponent();
+        }
+    }
+}
