@@ -21,7 +21,7 @@ namespace IxleDex.Tests
             Events.Manager.Subscribe(this);
         }
 
-        public void Handle(Events.Messages message)
+        void IHandle<Events.Messages>.Handle(Events.Messages message)
         {
             lock (received)
             {
