@@ -248,13 +248,13 @@ namespace IxleDex.Model {
                     if (record.ProjectSpeed < RecordsMinSpeed) {
                         RecordsMinSpeed = (int)Math.Round(record.ProjectSpeed);
                     }
-                    else if (record.ProjectSpeed > RecordsMaxSpeed) {
+                    if (record.ProjectSpeed > RecordsMaxSpeed) {
                         RecordsMaxSpeed = (int)Math.Round(record.ProjectSpeed);
                     }
                     if (record.Date < RecordsStartDate) {
                         RecordsStartDate = record.Date;
                     }
-                    else if (record.Date > RecordsEndDate) {
+                    if (record.Date > RecordsEndDate) {
                         RecordsEndDate = record.Date;
                     }
                 }
@@ -284,7 +284,7 @@ namespace IxleDex.Model {
                         if (importedRecord.ProjectSpeed < RecordsMinSpeed) {
                             RecordsMinSpeed = (int)Math.Round(importedRecord.ProjectSpeed);
                         }
-                        else if (importedRecord.ProjectSpeed > RecordsMaxSpeed) {
+                        if (importedRecord.ProjectSpeed > RecordsMaxSpeed) {
                             RecordsMaxSpeed = (int)Math.Round(importedRecord.ProjectSpeed);
                         }
                     }
@@ -511,13 +511,13 @@ namespace IxleDex.Model {
                     if (record.ProjectSpeed < _recordsMinSpeed) {
                         _recordsMinSpeed = (int)Math.Round(record.ProjectSpeed);
                     }
-                    else if (record.ProjectSpeed > _recordsMaxSpeed) {
+                    if (record.ProjectSpeed > _recordsMaxSpeed) {
                         _recordsMaxSpeed = (int)Math.Round(record.ProjectSpeed);
                     }
                     if (record.Date < _recordsStartDate) {
                         _recordsStartDate = record.Date;
                     }
-                    else if (record.Date > _recordsEndDate) {
+                    if (record.Date > _recordsEndDate) {
                         _recordsEndDate = record.Date;
                     }
                 }
@@ -627,13 +627,13 @@ namespace IxleDex.Model {
                             if (record.ProjectSpeed < _recordsMinSpeed) {
                                 _recordsMinSpeed = (int)Math.Round(record.ProjectSpeed);
                             }
-                            else if (record.ProjectSpeed > _recordsMaxSpeed) {
+                            if (record.ProjectSpeed > _recordsMaxSpeed) {
                                 _recordsMaxSpeed = (int)Math.Round(record.ProjectSpeed);
                             }
                             if (record.Date < _recordsStartDate) {
                                 _recordsStartDate = record.Date;
                             }
-                            else if (record.Date > _recordsEndDate) {
+                            if (record.Date > _recordsEndDate) {
                                 _recordsEndDate = record.Date;
                             }
                         }

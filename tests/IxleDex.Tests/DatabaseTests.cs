@@ -80,6 +80,16 @@ namespace IxleDex.Tests
         }
 
         [Fact]
+        public void CreateAndAddToDatabase_OneRecordIsBothTheLowestAndTheHighest()
+        {
+            Project project = CreateProject(Survey[5]);
+
+            Assert.Equal(
+                new object[] { 48.0, 48.0, Day1.AddMinutes(612), Day1.AddMinutes(612) },
+                new object[] { project.RecordsMinSpeed, project.RecordsMaxSpeed, project.RecordsStartDate, project.RecordsEndDate });
+        }
+
+        [Fact]
         public void ChartSettings_LimitTheChartDataAndTheCount()
         {
             Project project = CreateProject(Survey);
