@@ -23,27 +23,6 @@ namespace IxleDex.Tests
             new Record(1, new DateTime(2024, 5, 7, 23, 59, 59), Date.Offset.ToByte(TimeSpan.Zero), 9, Defines.Direction.Approach, 18, 18, Defines.Measurement.MPH, Defines.Vehicle.Motorcycle)
         };
 
-        private class Recorder : IHandle<Events.Messages>
-        {
-            private readonly List<Events.Messages> messages = new List<Events.Messages>();
-
-            public Recorder()
-            {
-                Events.Manager.Subscribe(this);
-            }
-
-            public void Handle(Events.Messages message)
-            {
-                lock (messages)
-                    messages.Add(message);
-            }
-
-            public bool WaitFor(Events.Messages message)
-            {
-                return SpinWait.SpinUntil(() => { lock (messages) return messages.Contains(message); }, 20000);
-            }
-        }
-
         private static string WriteWtrb()
         {
             string fileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wtrb");
@@ -75,7 +54,8 @@ namespace IxleDex.Tests
         {
             WithCollector(fileName, () =>
             {
-                var recorder = new Recorder();
+                var recorder = new MessageRecorder();
+                Events.Manager.Subscribe(recorder);
                 var viewModel = new AddTrafficDataControllerIPViewModel();
                 viewModel.IPAddressPart1 = "127";
                 viewModel.IPAddressPart2 = "0";
@@ -123,7 +103,8 @@ namespace IxleDex.Tests
         {
             WithCollector(WriteWtrb(), () =>
             {
-                var recorder = new Recorder();
+                var recorder = new MessageRecorder();
+                Events.Manager.Subscribe(recorder);
                 bool? deleted = null, retrieved = null;
 
                 // The shell offers the delete after an import, which left Classifier.LastIP set
@@ -145,7 +126,8 @@ namespace IxleDex.Tests
 
             WithCollector(fileName, () =>
             {
-                var recorder = new Recorder();
+                var recorder = new MessageRecorder();
+                Events.Manager.Subscribe(recorder);
                 bool? retrieved = null;
 
                 Classifier.Connect(Classifier.ClassifierAction.RetrieveRecords, IPAddress.Loopback, (success, name) => retrieved = success);
@@ -158,7 +140,8 @@ namespace IxleDex.Tests
         [Fact]
         public void Connect_NothingListening_ReportsConnectionError()
         {
-            var recorder = new Recorder();
+            var recorder = new MessageRecorder();
+            Events.Manager.Subscribe(recorder);
             bool? retrieved = null;
 
             Classifier.Connect(Classifier.ClassifierAction.RetrieveRecords, IPAddress.Loopback, (success, fileName) => retrieved = success);

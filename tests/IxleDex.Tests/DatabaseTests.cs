@@ -36,7 +36,7 @@ namespace IxleDex.Tests
 
         private readonly string directory = Path.Combine(Path.GetTempPath(), "IxleDexDatabaseTests-" + Guid.NewGuid());
         private readonly string savedDirectory = Database.DatabaseDirectory;
-        private readonly Recorder recorder = new Recorder();
+        private readonly MessageRecorder recorder = new MessageRecorder();
 
         public DatabaseTests()
         {
@@ -269,39 +269,6 @@ namespace IxleDex.Tests
             foreach (var property in typeof(ChartSettingsClass).GetProperties().Where(x => x.Name != "ProjectID"))
             {
                 Assert.True(Equals(property.GetValue(expected), property.GetValue(actual)), property.Name);
-            }
-        }
-
-        private class Recorder : IHandle<Events.Messages>
-        {
-            private readonly List<Events.Messages> received = new List<Events.Messages>();
-
-            public void Handle(Events.Messages message)
-            {
-                lock (received)
-                {
-                    received.Add(message);
-                    Monitor.PulseAll(received);
-                }
-            }
-
-            // Takes the first such message received, waiting for it up to the timeout
-            public bool WaitFor(Events.Messages message, TimeSpan? timeout = null)
-            {
-                DateTime end = DateTime.UtcNow + (timeout ?? Timeout);
-                lock (received)
-                {
-                    while (!received.Remove(message))
-                    {
-                        TimeSpan left = end - DateTime.UtcNow;
-                        if (left <= TimeSpan.Zero)
-                        {
-                            return false;
-                        }
-                        Monitor.Wait(received, left);
-                    }
-                    return true;
-                }
             }
         }
         #endregion

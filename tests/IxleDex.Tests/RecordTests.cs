@@ -12,36 +12,18 @@ using Record = IxleDex.Model.Record;
 
 namespace IxleDex.Tests
 {
-    public class RecordTests : IHandle<Events.Messages>
+    public class RecordTests
     {
-        private readonly List<Events.Messages> received = new List<Events.Messages>();
+        private readonly MessageRecorder recorder = new MessageRecorder();
 
         public RecordTests()
         {
-            Events.Manager.Subscribe(this);
-        }
-
-        void IHandle<Events.Messages>.Handle(Events.Messages message)
-        {
-            lock (received)
-            {
-                received.Add(message);
-                Monitor.PulseAll(received);
-            }
+            Events.Manager.Subscribe(recorder);
         }
 
         private void WaitFor(Events.Messages message)
         {
-            lock (received)
-            {
-                DateTime end = DateTime.Now.AddSeconds(20);
-                while (!received.Contains(message))
-                {
-                    Assert.True(DateTime.Now < end, "no " + message);
-                    Monitor.Wait(received, 200);
-                }
-                received.Clear();
-            }
+            Assert.True(recorder.WaitFor(message), "no " + message);
         }
 
         private static readonly List<Record> Records = new List<Record>

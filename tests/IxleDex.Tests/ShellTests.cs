@@ -16,44 +16,7 @@ namespace IxleDex.Tests
     // The shell driven headless as a user drives it: through its view models and the messages they publish
     public class ShellTests : IDisposable
     {
-        private class Recorder : IHandle<Messages>
-        {
-            private readonly List<Messages> seen = new List<Messages>();
-
-            public void Handle(Messages message)
-            {
-                lock (seen)
-                {
-                    seen.Add(message);
-                    Monitor.PulseAll(seen);
-                }
-            }
-
-            public void Clear()
-            {
-                lock (seen)
-                    seen.Clear();
-            }
-
-            public bool Saw(Messages message)
-            {
-                lock (seen)
-                    return seen.Contains(message);
-            }
-
-            public void WaitFor(Messages message)
-            {
-                DateTime end = DateTime.Now.AddSeconds(30);
-                lock (seen)
-                {
-                    while (!seen.Contains(message) && DateTime.Now < end)
-                        Monitor.Wait(seen, 100);
-                }
-                Assert.True(Saw(message), "no " + message);
-            }
-        }
-
-        private readonly Recorder recorder = new Recorder();
+        private readonly MessageRecorder recorder = new MessageRecorder();
         private static readonly string defaultDatabaseDirectory = Database.DatabaseDirectory;
         private readonly string databaseDirectory = Path.Combine(Path.GetTempPath(), "shell-db-" + Guid.NewGuid());
         private readonly List<string> files = new List<string>();
@@ -133,7 +96,7 @@ namespace IxleDex.Tests
         {
             recorder.Clear();
             Record.ProcessRecordsFromFile(path, viaClassifier, false, null);
-            recorder.WaitFor(viaClassifier ? Messages.ClassifierImportFinished : Messages.ImportFinished);
+            Assert.True(recorder.WaitFor(viaClassifier ? Messages.ClassifierImportFinished : Messages.ImportFinished));
         }
 
         private T Primary<T>() where T : Screen
@@ -153,7 +116,7 @@ namespace IxleDex.Tests
             create.DisplayProjectTitle = title;
             recorder.Clear();
             create.SaveNewProject();
-            recorder.WaitFor(Messages.SaveProjectFinished);
+            Assert.True(recorder.WaitFor(Messages.SaveProjectFinished));
             return Project.ActiveProject;
         }
         #endregion
@@ -193,7 +156,7 @@ namespace IxleDex.Tests
             Events.AddEventForProcessFinish(() => ran++);
             recorder.Clear();
             create.SaveNewProject();
-            recorder.WaitFor(Messages.SaveProjectFinished);
+            Assert.True(recorder.WaitFor(Messages.SaveProjectFinished));
 
             Project saved = shell.ProjectList.Projects.Single(x => x.Title == "Main Street");
             Assert.Same(saved, Project.ActiveProject);
@@ -279,7 +242,7 @@ namespace IxleDex.Tests
             recorder.Clear();
             Primary<EditProjectViewModel>().DeleteProject();
             shell.CautionModal.ButtonA(); // Delete
-            recorder.WaitFor(Messages.ProjectHasActivated);
+            Assert.True(recorder.WaitFor(Messages.ProjectHasActivated));
             Assert.DoesNotContain(second, Project.AllProjects);
             Assert.DoesNotContain(second, shell.ProjectList.Projects);
             Assert.Same(first, Project.ActiveProject);
@@ -323,18 +286,18 @@ namespace IxleDex.Tests
 
             recorder.Clear();
             Record.ProcessRecordsFromFile(file);
-            recorder.WaitFor(Messages.ImportRequestTimeZone);
+            Assert.True(recorder.WaitFor(Messages.ImportRequestTimeZone));
             Assert.IsType<AddTrafficRequestTimeZoneViewModel>(shell.MiniModal).CancelImport();
             Assert.Null(shell.MiniModal);
             Assert.Empty(Record.ImportedRecords);
 
             recorder.Clear();
             Record.ProcessRecordsFromFile(file);
-            recorder.WaitFor(Messages.ImportRequestTimeZone);
+            Assert.True(recorder.WaitFor(Messages.ImportRequestTimeZone));
             var timeZone = Assert.IsType<AddTrafficRequestTimeZoneViewModel>(shell.MiniModal);
             timeZone.SelectedTimeZoneIdentifier = "America/New_York";
             timeZone.SetTimeZone();
-            recorder.WaitFor(Messages.ImportFinished);
+            Assert.True(recorder.WaitFor(Messages.ImportFinished));
 
             Assert.Null(shell.MiniModal);
             Assert.Equal(5, Record.ImportedRecords.Count);
@@ -351,7 +314,7 @@ namespace IxleDex.Tests
             {
                 recorder.Clear();
                 Record.ProcessRecordsFromFile(file);
-                recorder.WaitFor(Messages.ImportError);
+                Assert.True(recorder.WaitFor(Messages.ImportError));
             }
 
             Assert.Equal("The traffic data could not be read from the file.", shell.CautionModal.Message);
