@@ -66,9 +66,7 @@ namespace Caliburn.Micro
         public static readonly List<Assembly> Instance = new List<Assembly>();
     }
 
-    public interface IHandle { }
-
-    public interface IHandle<TMessage> : IHandle
+    public interface IHandle<TMessage>
     {
         void Handle(TMessage message);
     }
