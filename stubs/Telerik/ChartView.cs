@@ -166,6 +166,17 @@ namespace Telerik.Windows.Controls.ChartView
         }
     }
 
+    // Behaviours: pan and zoom, in the directions that the modes allow
+    public enum ChartPanZoomMode { None, Horizontal, Vertical, Both }
+
+    public class ChartBehavior { }
+
+    public class ChartPanAndZoomBehavior : ChartBehavior
+    {
+        public ChartPanZoomMode ZoomMode { get; set; }
+        public ChartPanZoomMode PanMode { get; set; }
+    }
+
     // The chart holds its axes, series and annotations as logical children, so their bindings see its DataContext.
     // Zoom ranges run 0..1 as in Telerik; ZoomChanged and PanOffsetChanged come from the user's panning, which a chart that draws nothing never has.
     [ContentProperty("Series")]
@@ -189,6 +200,7 @@ namespace Telerik.Windows.Controls.ChartView
         {
             Series = new Children<CartesianSeries>(this);
             Annotations = new Children<CartesianChartAnnotation>(this);
+            Behaviors = new Collection<ChartBehavior>();
         }
 
         public CartesianAxis HorizontalAxis
@@ -206,6 +218,8 @@ namespace Telerik.Windows.Controls.ChartView
         public Collection<CartesianSeries> Series { get; }
 
         public Collection<CartesianChartAnnotation> Annotations { get; }
+
+        public Collection<ChartBehavior> Behaviors { get; }
 
         public double HorizontalZoomRangeStart
         {
