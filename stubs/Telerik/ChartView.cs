@@ -167,11 +167,9 @@ namespace Telerik.Windows.Controls.ChartView
     }
 
     // Behaviours: pan and zoom, in the directions that the modes allow
-    public enum ChartPanZoomMode { None, Horizontal, Vertical, Both }
+    public enum ChartPanZoomMode { Horizontal, Both }
 
-    public class ChartBehavior { }
-
-    public class ChartPanAndZoomBehavior : ChartBehavior
+    public class ChartPanAndZoomBehavior
     {
         public ChartPanZoomMode ZoomMode { get; set; }
         public ChartPanZoomMode PanMode { get; set; }
@@ -200,7 +198,7 @@ namespace Telerik.Windows.Controls.ChartView
         {
             Series = new Children<CartesianSeries>(this);
             Annotations = new Children<CartesianChartAnnotation>(this);
-            Behaviors = new Collection<ChartBehavior>();
+            Behaviors = new Collection<ChartPanAndZoomBehavior>();
         }
 
         public CartesianAxis HorizontalAxis
@@ -219,7 +217,7 @@ namespace Telerik.Windows.Controls.ChartView
 
         public Collection<CartesianChartAnnotation> Annotations { get; }
 
-        public Collection<ChartBehavior> Behaviors { get; }
+        public Collection<ChartPanAndZoomBehavior> Behaviors { get; }
 
         public double HorizontalZoomRangeStart
         {
