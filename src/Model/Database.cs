@@ -425,7 +425,7 @@ namespace IxleDex.Model
                     command.Parameters.AddWithValue("@" + column + i, i);
                 }
             }
-            return String.Format(" AND {0} IN ({1})", column, String.Join(", ", names));
+            return String.Format(" AND {0} IN ({1})", column, names.Count > 0 ? String.Join(", ", names) : "NULL");
         }
 
         // The program keeps its dates in UTC; the store gives them back unmarked

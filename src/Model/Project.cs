@@ -595,6 +595,8 @@ namespace IxleDex.Model {
                     EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ImportProjectArchiveError_InvalidArchive);
                 }
                 if (didFail) {
+                    FileUtils.Delete(tempJSONFile);
+                    FileUtils.Delete(tempWTRBFile);
                     return;
                 }
                 Action finishProjectCreation = () => {
@@ -611,7 +613,9 @@ namespace IxleDex.Model {
                     Int32 _recordsMinSpeed = 99999999;
                     Int32 _recordsMaxSpeed = 0;
                     IPAddress _lastIP = IPAddress.Parse("0.0.0.0");
-                    IPAddress.TryParse(JSONProject.lastIP, out _lastIP);
+                    if (!IPAddress.TryParse(JSONProject.lastIP, out _lastIP)) {
+                        _lastIP = IPAddress.Parse("0.0.0.0");
+                    }
                     if (possiblePOSIXEpochBug && JSONProject.version == 1) {
                         JSONProject.createdDate += 3600;
                         JSONProject.chartSettings.activeStartDate += 3600;

@@ -371,6 +371,7 @@ namespace IxleDex.Model
                     catch
                     {
                         Log.Error("AppDomain Data Directory Does Not Exist, Could Not Create: {0}", archiveLocationImport);
+                        lambda.Invoke();
                         return;
                     }
                 }
@@ -384,6 +385,7 @@ namespace IxleDex.Model
                     catch
                     {
                         Log.Error("Imports Directory Does Not Exist, Could Not Create: {0}", archiveLocationImports);
+                        lambda.Invoke();
                         return;
                     }
                 }

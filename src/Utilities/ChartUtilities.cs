@@ -35,12 +35,12 @@ namespace IxleDex.Utilities
                 new PropertyMetadata(new DateTimeContinuousAxis(),
                 new PropertyChangedCallback(ChartUtilities.OnCartesianAxisTypeChanged)));
 
-        public static int GetDateAxisType(DependencyObject obj)
+        public static CartesianAxis GetDateAxisType(DependencyObject obj)
         {
-            return (int)obj.GetValue(ChartUtilities.CartesianAxisTypeProperty);
+            return (CartesianAxis)obj.GetValue(ChartUtilities.CartesianAxisTypeProperty);
         }
 
-        public static void SetDateAxisType(DependencyObject obj, int value)
+        public static void SetDateAxisType(DependencyObject obj, CartesianAxis value)
         {
             obj.SetValue(ChartUtilities.CartesianAxisTypeProperty, value);
         }

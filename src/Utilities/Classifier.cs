@@ -110,7 +110,9 @@ namespace IxleDex.Utilities
                 }
                 else
                 {
-                    socket.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, out socketError);
+                    int received = socket.Receive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, out socketError);
+                    if (socketError == System.Net.Sockets.SocketError.Success && received == 1)
+                        socket.Receive(receiveBuffer, 1, 1, SocketFlags.None, out socketError);
 
                     if (socketError != System.Net.Sockets.SocketError.Success)
                     {
@@ -212,52 +214,59 @@ namespace IxleDex.Utilities
 
                 bool firstByteReceived = false;
 
-                while ((bytesRead = socket.Receive(receiveBuffer)) > 0)
+                try
                 {
-                    Log.Info("bytesRead: {0}", bytesRead);
-
-                    if (!firstByteReceived)
+                    while ((bytesRead = socket.Receive(receiveBuffer)) > 0)
                     {
-                        firstByteReceived = true;
+                        Log.Info("bytesRead: {0}", bytesRead);
 
-                        if (bytesRead >= 4)
+                        if (!firstByteReceived)
                         {
-                            byte [] reportedSizeData = new byte [] {
-                                                                        receiveBuffer[0], 
-                                                                        receiveBuffer[1], 
-                                                                        receiveBuffer[2],
-                                                                        receiveBuffer[3]
-                                                                };
+                            firstByteReceived = true;
 
-                            if (BitConverter.IsLittleEndian)
-                                Array.Reverse(reportedSizeData);
-
-                            reportedSize = BitConverter.ToInt32(reportedSizeData, 0);
-
-                            Log.Info("Reported Size: {0}", reportedSize);
-
-                            if (bytesRead > 4)
+                            if (bytesRead >= 4)
                             {
-                                binaryWriter.Write(receiveBuffer, 4, bytesRead - 4);
-                                receivedSize += (bytesRead - 4);
+                                byte [] reportedSizeData = new byte [] {
+                                                                            receiveBuffer[0], 
+                                                                            receiveBuffer[1], 
+                                                                            receiveBuffer[2],
+                                                                            receiveBuffer[3]
+                                                                    };
+
+                                if (BitConverter.IsLittleEndian)
+                                    Array.Reverse(reportedSizeData);
+
+                                reportedSize = BitConverter.ToInt32(reportedSizeData, 0);
+
+                                Log.Info("Reported Size: {0}", reportedSize);
+
+                                if (bytesRead > 4)
+                                {
+                                    binaryWriter.Write(receiveBuffer, 4, bytesRead - 4);
+                                    receivedSize += (bytesRead - 4);
+                                }
+                            }
+                            else
+                            {
+                                Log.Error("Reported Size Not Found In Response");
+                                Events.Manager.PublishOnUIThread(Events.Messages.ClassifierError_SizeNotReported);
+                                encounteredError = true;
+                                break;
                             }
                         }
                         else
                         {
-                            Log.Error("Reported Size Not Found In Response");
-                            Events.Manager.PublishOnUIThread(Events.Messages.ClassifierError_SizeNotReported);
-                            encounteredError = true;
-                            break;
+                            if (!encounteredError)
+                            {
+                                binaryWriter.Write(receiveBuffer, 0, bytesRead);
+                                receivedSize += bytesRead;
+                            }
                         }
                     }
-                    else
-                    {
-                        if (!encounteredError)
-                        {
-                            binaryWriter.Write(receiveBuffer, 0, bytesRead);
-                            receivedSize += bytesRead;
-                        }
-                    }
+                }
+                catch (SocketException E)
+                {
+                    Log.Error("Socket Receive Error: {0}", E);
                 }
 
                 binaryWriter.Close();
@@ -279,7 +288,7 @@ namespace IxleDex.Utilities
 
                         if (Model.Record.FileIsRecords(TempZipPath))
                         {
-
+                            FileUtils.Delete(TempFilePath);
                             TempFilePath = TempZipPath;
                             Log.Info("Received Binary Records File: {0}", TempFilePath);
 
@@ -334,6 +343,7 @@ namespace IxleDex.Utilities
             }
 
 
+            CloseConnection();
             lambda.Invoke(retrievedData, TempFilePath);
         }
 
@@ -385,6 +395,7 @@ namespace IxleDex.Utilities
                 }
             }
 
+            CloseConnection();
             lambda.Invoke(deletedData, TempFilePath);
         }
     }

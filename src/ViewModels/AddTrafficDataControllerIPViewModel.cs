@@ -31,7 +31,7 @@ namespace IxleDex.ViewModels
 
 				if (lastIPAddressBytes.Length == 4)     // Should always be 4 anyway
 				{
-					if (lastIPAddressBytes[0] != 0 && lastIPAddressBytes[1] != 0 && lastIPAddressBytes[2] != 0 && lastIPAddressBytes[3] != 0)
+					if (lastIPAddressBytes[0] != 0)
 					{
 						IPAddressPart1 = lastIPAddressBytes[0].ToString();
 						IPAddressPart2 = lastIPAddressBytes[1].ToString();

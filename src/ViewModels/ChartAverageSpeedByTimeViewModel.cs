@@ -51,7 +51,8 @@ namespace IxleDex.ViewModels
             PanZoomTimer.AutoReset = false;
             PanZoomTimer.Elapsed += new System.Timers.ElapsedEventHandler((obj, args) =>
             {
-                Project.ActiveProject.ChartSettings.SetPanZoomForAverageSpeedByTime(PanZoomHStartPosition, PanZoomHEndPosition, PanZoomVStartPosition, PanZoomVEndPosition);
+                if (Project.ActiveProject != null)
+                    Project.ActiveProject.ChartSettings.SetPanZoomForAverageSpeedByTime(PanZoomHStartPosition, PanZoomHEndPosition, PanZoomVStartPosition, PanZoomVEndPosition);
             });
         }
 

@@ -36,7 +36,8 @@ namespace IxleDex.ViewModels
             PanZoomTimer.AutoReset = false;
             PanZoomTimer.Elapsed += new System.Timers.ElapsedEventHandler((obj, args) =>
             {
-                Project.ActiveProject.ChartSettings.SetPanZoomForPercentileBySpeed(PanZoomHStartPosition, PanZoomHEndPosition);
+                if (Project.ActiveProject != null)
+                    Project.ActiveProject.ChartSettings.SetPanZoomForPercentileBySpeed(PanZoomHStartPosition, PanZoomHEndPosition);
             });
         }
 

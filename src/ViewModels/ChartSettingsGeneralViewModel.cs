@@ -28,6 +28,7 @@ namespace IxleDex.ViewModels
 
 			SpeedSliderMinimum = MasterChartSettings.SpeedSliderMinimum;
 			SpeedSliderMaximum = MasterChartSettings.SpeedSliderMaximum;
+			_speedSliderSelectionEnd = MasterChartSettings.SpeedSliderSelectionEnd;
 			SpeedSliderSelectionStart = MasterChartSettings.SpeedSliderSelectionStart;
 			SpeedSliderSelectionEnd = MasterChartSettings.SpeedSliderSelectionEnd;
 			_directionApproachChecked = true;
@@ -93,7 +94,7 @@ namespace IxleDex.ViewModels
 			get { return _speedSliderSelectionStart; }
 			set
 			{
-				if (SpeedSliderSelectionEnd > 0)
+				if (SpeedSliderSelectionEnd >= SpeedSliderMinimum)
 					_speedSliderSelectionStart = Math.Min(value, SpeedSliderSelectionEnd);
 				else
 					_speedSliderSelectionStart = value;

@@ -26,10 +26,11 @@ namespace IxleDex.ViewModels
             PanZoomTimer.AutoReset=  false;
             PanZoomTimer.Elapsed  += (obj, args) =>
                                      {
-                                         Project.ActiveProject.ChartSettings.SetPanZoomForVehicleCountBySpeed(PanZoomHStartPosition
-                                                                                                            , PanZoomHEndPosition
-                                                                                                            , PanZoomVStartPosition
-                                                                                                            , PanZoomVEndPosition);
+                                         if (Project.ActiveProject != null)
+                                             Project.ActiveProject.ChartSettings.SetPanZoomForVehicleCountBySpeed(PanZoomHStartPosition
+                                                                                                                , PanZoomHEndPosition
+                                                                                                                , PanZoomVStartPosition
+                                                                                                                , PanZoomVEndPosition);
                                      };
         }
 

@@ -43,7 +43,8 @@ namespace IxleDex.ViewModels
             PanZoomTimer.AutoReset = false;
             PanZoomTimer.Elapsed += (sender, args) =>
             {
-                Project.ActiveProject.ChartSettings.SetPanZoomForVehicleCountByTime(PanZoomHStartPosition, PanZoomHEndPosition, PanZoomVStartPosition, PanZoomVEndPosition);
+                if (Project.ActiveProject != null)
+                    Project.ActiveProject.ChartSettings.SetPanZoomForVehicleCountByTime(PanZoomHStartPosition, PanZoomHEndPosition, PanZoomVStartPosition, PanZoomVEndPosition);
             };
         }
         #endregion

@@ -261,7 +261,7 @@ namespace IxleDex.ViewModels
             // Build limit structure to pass to the export function
             bool settingsLimited = false;
             DateTime startDate = new DateTime((long)(DateSliderSelectionStart * 1e7), ActiveProject.RecordsStartDate.Kind);
-            DateTime endDate = new DateTime((long)((DateSliderSelectionEnd - 1) * 1e7), ActiveProject.RecordsEndDate.Kind);
+            DateTime endDate = new DateTime((long)(DateSliderSelectionEnd * 1e7), ActiveProject.RecordsEndDate.Kind);
             if (CanMaximizeDateSlider)
             {
                 settingsLimited = true;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Caliburn.Micro;
 using IxleDex.Model;
@@ -135,6 +136,42 @@ namespace IxleDex.Tests
                 Assert.False(retrieved);
                 Assert.True(recorder.WaitFor(Events.Messages.ClassifierError_UnknownDataReceived));
             });
+        }
+
+        [Fact]
+        public void Connect_CollectorResetsWhenAskedForData_ReportsNoDataReceived()
+        {
+            var recorder = new MessageRecorder();
+            Events.Manager.Subscribe(recorder);
+            bool? retrieved = null;
+            var listener = new TcpListener(IPAddress.Loopback, Collector.Server.Port);
+            listener.Start();
+            var collector = new Thread(() =>
+            {
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    byte[] command = new byte[1];
+                    peer.Receive(command);
+                    peer.Send(new byte[] { 0xF2, 0x01 });
+                    peer.Receive(command);
+                    peer.LingerState = new LingerOption(true, 0); // closes with a reset
+                }
+            });
+            collector.Start();
+
+            try
+            {
+                Classifier.Connect(Classifier.ClassifierAction.RetrieveRecords, IPAddress.Loopback, (success, name) => retrieved = success);
+            }
+            finally
+            {
+                collector.Join();
+                listener.Stop();
+                Classifier.CleanUp();
+            }
+
+            Assert.False(retrieved);
+            Assert.True(recorder.WaitFor(Events.Messages.ClassifierError_NoDataReceived));
         }
 
         [Fact]
