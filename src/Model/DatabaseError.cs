@@ -33,7 +33,7 @@ namespace IxleDex.Model
                 Errors.Clear();
             }
             Log.Error("Database Errors Since Last Check:{0}{1}", Environment.NewLine, String.Join(Environment.NewLine, errors));
-            EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.DatabaseError);
+            Events.Manager.PublishOnUIThread(Events.Messages.DatabaseError);
         }
     }
 }

@@ -125,7 +125,7 @@ namespace IxleDex.Model {
                 Stopwatch sw = Stopwatch.StartNew();
                 Log.Info("Activating Project: {0}", GUID.ToString().ToUpper());
                 IsActivating = true;
-                EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ProjectIsActivating);
+                Events.Manager.PublishOnUIThread(Events.Messages.ProjectIsActivating);
                 Task.Factory.StartNew(() => {
                     ChartSettings = Database.RetrieveChartSettings(this);
                     RetrieveRecordsData();
@@ -135,7 +135,7 @@ namespace IxleDex.Model {
                     ActiveProject = this;
                     ActiveProject.IsActive = true;
                     Log.Info("Activation Milliseconds: {0}", sw.ElapsedMilliseconds);
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ProjectHasActivated);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ProjectHasActivated);
                     IsActivating = false;
                     if (lambda != null) {
                         lambda();
@@ -187,15 +187,15 @@ namespace IxleDex.Model {
                 completionTimer.Interval = 1;
                 completionTimer.AutoReset = false;
                 completionTimer.Elapsed += (obj, args) => {
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ChartDataHasUpdated);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ChartDataHasUpdated);
                 };
                 if (ChartVCBSNeedsUpdate || ChartVCBTNeedsUpdate || ChartASBTNeedsUpdate || ChartPBSNeedsUpdate) {
                     Int32 recordCountSlow = 50000;
                     if (NumberOfRecordsAll > recordCountSlow) {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ChartDataIsUpdatingSlow);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ChartDataIsUpdatingSlow);
                     }
                     else {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ChartDataIsUpdatingFast);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ChartDataIsUpdatingFast);
                     }
                     var sw = Stopwatch.StartNew();
                     Log.Info("Updating Chart Data");
@@ -228,7 +228,7 @@ namespace IxleDex.Model {
                 Database.UpdateProject(this);
                 if (this != AllProjects[0]) {
                     AllProjects = new BindableCollection<Project>(AllProjects.OrderBy(x => x));
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.SaveProjectFinished);
+                    Events.Manager.PublishOnUIThread(Events.Messages.SaveProjectFinished);
                 }
                 DatabaseError.CheckForErrors();
             }
@@ -297,12 +297,12 @@ namespace IxleDex.Model {
                         }
                         Database.CreateRecords(this, recordsToSave);
                         Activate(true, () => {
-                            EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.SaveProjectFinished);
+                            Events.Manager.PublishOnUIThread(Events.Messages.SaveProjectFinished);
                         });
                     }
                     else {
                         Activate(false, () => {
-                            EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.SaveProjectFinished);
+                            Events.Manager.PublishOnUIThread(Events.Messages.SaveProjectFinished);
                         });
                     }
                     Record.ImportedRecords = new HashSet<Record>();
@@ -311,7 +311,7 @@ namespace IxleDex.Model {
             }
             else {
                 Activate(false, () => {
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.SaveProjectFinished);
+                    Events.Manager.PublishOnUIThread(Events.Messages.SaveProjectFinished);
                 });
             }
         }
@@ -342,13 +342,13 @@ namespace IxleDex.Model {
                     completionTimer.Interval = 1;
                     completionTimer.AutoReset = false;
                     completionTimer.Elapsed += (obj, args) => {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportProjectArchiveComplete);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ExportProjectArchiveComplete);
                     };
                     String tempWTRBFile = Path.GetTempFileName();
                     Boolean success = true;
                     Boolean hasRecordsToPackage = false;
                     if (NumberOfRecordsAll > 0) {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportProjectArchiveWithRecordsStart);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ExportProjectArchiveWithRecordsStart);
                         sw.Restart();
                         List<Record> records = Database.RetrieveAllRecords(this);
                         DatabaseError.CheckForErrors();
@@ -365,7 +365,7 @@ namespace IxleDex.Model {
                             }
                             catch (Exception ex) {
                                 Log.Error("System Exception During WTRB Preparation for Project Archive: {0}", ex);
-                                EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
+                                Events.Manager.PublishOnUIThread(Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
                                 success = false;
                             }
                         }
@@ -373,7 +373,7 @@ namespace IxleDex.Model {
                     if (success) {
                         if (!FileUtils.Delete(saveDialog.FileName)) {
                             Log.Error("Unable to overwrite existing Project Archive file at: {0}", saveDialog.FileName);
-                            EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
+                            Events.Manager.PublishOnUIThread(Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
                         }
                         else {
                             try {
@@ -394,7 +394,7 @@ namespace IxleDex.Model {
                             }
                             catch (Exception ex) {
                                 Log.Error("System Exception During Project Archive: {0}", ex);
-                                EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
+                                Events.Manager.PublishOnUIThread(Events.Messages.ExportProjectArchiveError); // Triggers Close of Modal
                             }
                         }
                     }
@@ -425,12 +425,12 @@ namespace IxleDex.Model {
                     completionTimer.Interval = 1;
                     completionTimer.AutoReset = false;
                     completionTimer.Elapsed += (obj, args) => {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.CloseMiniModal);
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportRawTrafficDataFinished);
+                        Events.Manager.PublishOnUIThread(Events.Messages.CloseMiniModal);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ExportRawTrafficDataFinished);
                     };
                     var success = true;
                     try {
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportRawTrafficDataStart);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ExportRawTrafficDataStart);
                         if (AsBinary) {
                             using (FileStream file = File.Create(saveDialog.FileName)) {
                                 foreach (Record record in Database.RetrieveAllRecords(this)) {
@@ -454,8 +454,8 @@ namespace IxleDex.Model {
                     catch (Exception ex) {
                         success = false;
                         Log.Error("Error Exporting Raw Traffic Data: \n{0}", ex);
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.CloseMiniModal);
-                        EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ExportError);
+                        Events.Manager.PublishOnUIThread(Events.Messages.CloseMiniModal);
+                        Events.Manager.PublishOnUIThread(Events.Messages.ExportError);
                     }
                     if (success) {
                         completionTimer.Interval = Math.Max(1L, Defines.ArtificialDelayForPopup - sw.ElapsedMilliseconds);
@@ -487,7 +487,7 @@ namespace IxleDex.Model {
             else if (_version > CurrentVersion) { // Database Parsing Error Was Probably Caught
                 Log.Error("Project Version Is Newer Than Current Version - Will Attempt");
                 Events.AddEventForProcessFinish(() => {
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.WTAUpdateAvailable);
+                    Events.Manager.PublishOnUIThread(Events.Messages.WTAUpdateAvailable);
                 });
             }
             return new Project(_guid, _createdDate, _modifiedDate, _title, _location, _position, _notation, _measurement, _recordsMinSpeed, _recordsMaxSpeed, _recordsStartDate, _recordsEndDate, _lastIP);
@@ -540,7 +540,7 @@ namespace IxleDex.Model {
                 FileUtils.LastDirectory = Path.GetDirectoryName(openDialog.FileName);
                 if (!File.Exists(openDialog.FileName)) {
                     Log.Error("Project Archive Does Not Exist");
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ImportProjectArchiveError_NotExist);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ImportProjectArchiveError_NotExist);
                     return;
                 }
                 String tempJSONFile = Path.GetTempFileName();
@@ -576,11 +576,11 @@ namespace IxleDex.Model {
                 catch (Exception ex) {
                     didFail = true;
                     Log.Error("System Exception During Project Archive Decompression: {0}", ex);
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ImportProjectArchiveError_NotExist);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ImportProjectArchiveError_NotExist);
                 }
                 if (didFail || !extractedJSON || !File.Exists(tempJSONFile)) {
                     Log.Error("Unable To Extract JSON From Project Archive");
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ImportProjectArchiveError_InvalidArchive);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ImportProjectArchiveError_InvalidArchive);
                     FileUtils.Delete(tempJSONFile);
                     FileUtils.Delete(tempWTRBFile);
                     return;
@@ -592,7 +592,7 @@ namespace IxleDex.Model {
                 catch (Exception ex) {
                     didFail = true;
                     Log.Error("JSON Exception During Deserialization of Project Archive: {0}", ex);
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ImportProjectArchiveError_InvalidArchive);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ImportProjectArchiveError_InvalidArchive);
                 }
                 if (didFail) {
                     FileUtils.Delete(tempJSONFile);
@@ -602,7 +602,7 @@ namespace IxleDex.Model {
                 Action finishProjectCreation = () => {
                     if (JSONProject.version > CurrentArchiveVersion) {
                         Events.AddEventForProcessFinish(() => {
-                            EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.WTAUpdateAvailable);
+                            Events.Manager.PublishOnUIThread(Events.Messages.WTAUpdateAvailable);
                         });
                     }
                     Guid _guid = Guid.NewGuid();
@@ -665,7 +665,7 @@ namespace IxleDex.Model {
                     project.SaveRecords();
                     FileUtils.Delete(tempJSONFile);
                     FileUtils.Delete(tempWTRBFile);
-                    EventAggregatorExtensions.PublishOnUIThread(Events.Manager, Events.Messages.ClosePrimaryModal);
+                    Events.Manager.PublishOnUIThread(Events.Messages.ClosePrimaryModal);
                     DatabaseError.CheckForErrors();
                 };
                 if (extractedWTRB && File.Exists(tempWTRBFile)) {
