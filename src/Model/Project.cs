@@ -13,7 +13,6 @@ using System.IO.Compression;
 using static IxleDex.Utilities.JSONUtils;
 using System.Timers;
 using System.Diagnostics;
-using Struct_Project = IxleDex.Utilities.JSONUtils.Project;
 
 namespace IxleDex.Model {
 
@@ -116,7 +115,7 @@ namespace IxleDex.Model {
             });
         }
 
-        public string JSON { get { return Struct_Project.SerializeFromProject(this); } }
+        public string JSON { get { return JSONUtils.Project.SerializeFromProject(this); } }
         #endregion
 
         #region Activate
@@ -585,9 +584,9 @@ namespace IxleDex.Model {
                     FileUtils.Delete(tempWTRBFile);
                     return;
                 }
-                Struct_Project JSONProject = new Struct_Project();
+                JSONUtils.Project JSONProject = new JSONUtils.Project();
                 try {
-                    JSONProject = Struct_Project.Deserialize(File.ReadAllText(tempJSONFile));
+                    JSONProject = JSONUtils.Project.Deserialize(File.ReadAllText(tempJSONFile));
                 }
                 catch (Exception ex) {
                     didFail = true;

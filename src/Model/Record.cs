@@ -88,9 +88,9 @@ namespace IxleDex.Model
             {
                 if (rawTrafficData.Length == (int)BinaryRecordLength.Version1 && rawTrafficData[0] == (byte)BinaryRecordInitiator.Version1)
                 {
-                    DateTime uctDateTime = Utilities.Date.UTCFromBytes(new byte[] { rawTrafficData[1], rawTrafficData[2], rawTrafficData[3], rawTrafficData[4] });
+                    DateTime utcDateTime = Utilities.Date.UTCFromBytes(new byte[] { rawTrafficData[1], rawTrafficData[2], rawTrafficData[3], rawTrafficData[4] });
                     byte encodedOffset = rawTrafficData[5];
-                    uctDateTime = uctDateTime.Add(Utilities.Date.Offset.FromByte(encodedOffset));
+                    utcDateTime = utcDateTime.Add(Utilities.Date.Offset.FromByte(encodedOffset));
 
                     int speed = (int)rawTrafficData[6];
                     double projectSpeed = speed;
@@ -101,7 +101,7 @@ namespace IxleDex.Model
                     Defines.Direction direction = version1EncodedByteData.Item3;
                     Defines.Vehicle vehicle = version1EncodedByteData.Item4;
 
-                    return new Record(CurrentVersion, uctDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
+                    return new Record(CurrentVersion, utcDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
                 }
             }
             catch (Exception e)
@@ -124,9 +124,9 @@ namespace IxleDex.Model
                     {
                         if (values[0] == "V1" && values.Count == 8)
                         {
-                            DateTime uctDateTime = Convert.ToDateTime(values[1]);
+                            DateTime utcDateTime = Convert.ToDateTime(values[1]);
                             byte encodedOffset = Utilities.Date.Offset.ToByte(Utilities.Date.Offset.FromString(values[2]));
-                            uctDateTime = uctDateTime.Add(Utilities.Date.Offset.FromByte(encodedOffset));
+                            utcDateTime = utcDateTime.Add(Utilities.Date.Offset.FromByte(encodedOffset));
 
                             int tenthSecond = Convert.ToInt32(values[3]);
                             Defines.Direction direction = DecodeASCIIDirection(values[4]).Value;
@@ -135,7 +135,7 @@ namespace IxleDex.Model
                             Defines.Measurement measurement = DecodeASCIIMeasurement(values[6]).Value;
                             Defines.Vehicle vehicle = DecodeASCIIVehicle(values[7]).Value;
 
-                            return new Record(CurrentVersion, uctDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
+                            return new Record(CurrentVersion, utcDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
                         }
                     }
                     else if (recordVersion == RecordVersion.Version0)
@@ -146,8 +146,8 @@ namespace IxleDex.Model
                             {
                                 if (values.Count == 6 && specifiedTimeZone != null)
                                 {
-                                    DateTime uctDateTime = Convert.ToDateTime(values[0]);
-                                    byte encodedOffset = Utilities.Date.Offset.ToByte(specifiedTimeZone.GetUtcOffset(uctDateTime));
+                                    DateTime utcDateTime = Convert.ToDateTime(values[0]);
+                                    byte encodedOffset = Utilities.Date.Offset.ToByte(specifiedTimeZone.GetUtcOffset(utcDateTime));
 
                                     int tenthSecond = Convert.ToInt32(values[1]);
                                     Defines.Direction direction = DecodeASCIIDirection(values[2]).Value;
@@ -156,7 +156,7 @@ namespace IxleDex.Model
                                     Defines.Measurement measurement = DecodeASCIIMeasurement(values[4]).Value;
                                     Defines.Vehicle vehicle = DecodeASCIIVehicle(values[5]).Value;
 
-                                    return new Record(CurrentVersion, uctDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
+                                    return new Record(CurrentVersion, utcDateTime, encodedOffset, tenthSecond, direction, speed, projectSpeed, measurement, vehicle);
                                 }
                             }
                         }
@@ -450,7 +450,7 @@ namespace IxleDex.Model
             Undefined
         }
 
-        private static Tuple<RecordType, RecordVersion> GetRecordIdentify(byte firstByte, byte secondByte)
+        private static Tuple<RecordType, RecordVersion> GetRecordIdentity(byte firstByte, byte secondByte)
         {
             return new Tuple<RecordType, RecordVersion>(
                 GetRecordType(firstByte, secondByte),
@@ -588,7 +588,7 @@ namespace IxleDex.Model
                             RecordType recordsType = RecordType.Undefined;
                             RecordVersion recordsVersion = RecordVersion.Undefined;
 
-                            var identify = GetRecordIdentify((byte)data1, (byte)data2);
+                            var identify = GetRecordIdentity((byte)data1, (byte)data2);
                             recordsType = identify.Item1;
                             recordsVersion = identify.Item2;
 
@@ -669,7 +669,7 @@ namespace IxleDex.Model
                                     if (data2 == -1)
                                         break;
 
-                                    var identify = GetRecordIdentify((byte)data1, (byte)data2);
+                                    var identify = GetRecordIdentity((byte)data1, (byte)data2);
                                     recordsType = identify.Item1;
                                     recordsVersion = identify.Item2;
 

@@ -40,11 +40,11 @@ namespace IxleDex.Utilities
             {
                 DateTime dateTime = Date.UTCFromSeconds(random.Next(1429574401, 1430135999));
 
-                byte lane = 128;
-                int reliability = random.Next(0, 10);
+                byte encodedOffset = 128;
+                int tenthSecond = random.Next(0, 10);
                 Defines.Direction direction = (Defines.Direction)Enum.Parse(typeof(Defines.Direction), random.Next(0, 2).ToString());
 
-                int speedCaptured = random.Next(20, 60);
+                int speed = random.Next(20, 60);
 
                 Defines.Measurement measurement = Defines.Measurement.MPH;
 
@@ -53,11 +53,11 @@ namespace IxleDex.Utilities
                 records.Add(new Model.Record(
                         version: Model.Record.CurrentVersion,
                         date: dateTime,
-                        encodedOffset: lane,
-                        tenthSecond: reliability,
+                        encodedOffset: encodedOffset,
+                        tenthSecond: tenthSecond,
                         direction: direction,
-                        speed: speedCaptured,
-                        projectSpeed: speedCaptured,
+                        speed: speed,
+                        projectSpeed: speed,
                         measurement: measurement,
                         vehicle: vehicle
                     ));

@@ -35,12 +35,12 @@ namespace IxleDex.Utilities
                 new PropertyMetadata(new DateTimeContinuousAxis(),
                 new PropertyChangedCallback(ChartUtilities.OnCartesianAxisTypeChanged)));
 
-        public static CartesianAxis GetDateAxisType(DependencyObject obj)
+        public static CartesianAxis GetCartesianAxisType(DependencyObject obj)
         {
             return (CartesianAxis)obj.GetValue(ChartUtilities.CartesianAxisTypeProperty);
         }
 
-        public static void SetDateAxisType(DependencyObject obj, CartesianAxis value)
+        public static void SetCartesianAxisType(DependencyObject obj, CartesianAxis value)
         {
             obj.SetValue(ChartUtilities.CartesianAxisTypeProperty, value);
         }

@@ -55,7 +55,7 @@ namespace IxleDex.ViewModels
 			Events.Manager.PublishOnUIThread(Messages.CautionImportedRecordsSecondary);
 		}
 
-		private IPAddress _collectorIPAddress
+		private IPAddress CollectorIPAddress
 		{
 			get
 			{
@@ -180,7 +180,7 @@ namespace IxleDex.ViewModels
 
 		public bool CanRetrieveData
 		{
-			get { return (_collectorIPAddress.ToString() != "0.0.0.0") ? true : false; }
+			get { return (CollectorIPAddress.ToString() != "0.0.0.0") ? true : false; }
 		}
 
 		public void RetrieveData()
@@ -189,11 +189,11 @@ namespace IxleDex.ViewModels
 
 			Task.Factory.StartNew(() =>
 			{
-				Classifier.Connect(Classifier.ClassifierAction.RetrieveRecords, _collectorIPAddress, (success, fileName) =>
+				Classifier.Connect(Classifier.ClassifierAction.RetrieveRecords, CollectorIPAddress, (success, fileName) =>
 				{
 					if (success)
 					{
-						Classifier.LastIP = _collectorIPAddress;
+						Classifier.LastIP = CollectorIPAddress;
 
 						Record.ProcessRecordsFromFile(fileName, true);
 					}
