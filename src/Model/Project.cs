@@ -611,7 +611,7 @@ namespace IxleDex.Model {
                     DateTime _recordsEndDate = Date.MinSafeValue;
                     Int32 _recordsMinSpeed = 99999999;
                     Int32 _recordsMaxSpeed = 0;
-                    IPAddress _lastIP = IPAddress.Parse("0.0.0.0");
+                    IPAddress _lastIP;
                     if (!IPAddress.TryParse(JSONProject.lastIP, out _lastIP)) {
                         _lastIP = IPAddress.Parse("0.0.0.0");
                     }

@@ -92,7 +92,7 @@ namespace IxleDex.Model
                     byte encodedOffset = rawTrafficData[5];
                     utcDateTime = utcDateTime.Add(Utilities.Date.Offset.FromByte(encodedOffset));
 
-                    int speed = (int)rawTrafficData[6];
+                    int speed = rawTrafficData[6];
                     double projectSpeed = speed;
 
                     var version1EncodedByteData = ParseVersion1EncodedByte(rawTrafficData[7]);
@@ -192,8 +192,6 @@ namespace IxleDex.Model
             ProjectSpeed = projectSpeed;
             Measurement = measurement;
             Vehicle = vehicle;
-
-            var offset = Offset;
         }
 
         public override bool Equals(object obj)

@@ -138,14 +138,14 @@ namespace IxleDex.ViewModels
         public int MinimumSpeed
         {
             get { return _minimumSpeed; }
-            private set { _minimumSpeed = (int)Math.Max(0, value - 5); NotifyOfPropertyChange(() => MinimumSpeed); }
+            private set { _minimumSpeed = Math.Max(0, value - 5); NotifyOfPropertyChange(() => MinimumSpeed); }
         }
 
         private int _maximumSpeed;
         public int MaximumSpeed
         {
             get { return _maximumSpeed; }
-            private set { _maximumSpeed = (int)(value + 5); NotifyOfPropertyChange(() => MaximumSpeed); }
+            private set { _maximumSpeed = value + 5; NotifyOfPropertyChange(() => MaximumSpeed); }
         }
 
         private int _minimumCount;

@@ -16,7 +16,7 @@ namespace IxleDex.Views
 
             // Set focus to first text box on load.
             // (.Focus() doesn't work off of load event but works off a timer set for .1 seconds)
-            DispatcherTimer dispatchTimer = new DispatcherTimer();
+            DispatcherTimer dispatchTimer = null;
             dispatchTimer = new DispatcherTimer(new TimeSpan(0, 0, 0, 0, 100), DispatcherPriority.Normal, (sender, e) =>
             {
                 IPAddressPart1.Focus();

@@ -5,7 +5,7 @@ namespace IxleDex.Views {
         public CreateNewProjectView() {
             InitializeComponent();
 
-            var dispatchTimer = new DispatcherTimer();
+            DispatcherTimer dispatchTimer = null;
             dispatchTimer = new DispatcherTimer(new TimeSpan(1000000), DispatcherPriority.Normal, delegate {
                 DisplayProjectTitle.Focus();
                 dispatchTimer.Stop();

@@ -8,7 +8,7 @@ namespace IxleDex.Views
         {
             InitializeComponent();
 
-            var dispatchTimer = new DispatcherTimer();
+            DispatcherTimer dispatchTimer = null;
 
             dispatchTimer = new DispatcherTimer(new TimeSpan(1000000), DispatcherPriority.Normal, delegate {
                 DisplayProjectTitle.Focus();
