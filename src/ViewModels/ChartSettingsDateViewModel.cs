@@ -181,7 +181,7 @@ namespace IxleDex.ViewModels
         {
             get
             {
-                long reverseLongTime = (long)(DateSliderSelectionStart * 10000000);
+                long reverseLongTime = (long)(DateSliderSelectionStart * TimeSpan.TicksPerSecond);
                 return new DateTime(reverseLongTime, Project.ActiveProject.RecordsStartDate.Kind).ToString("yyyy-MM-dd");
             }
         }
@@ -214,7 +214,7 @@ namespace IxleDex.ViewModels
         {
             get
             {
-                long reverseLongTime = (long)(DateSliderSelectionEnd * 10000000);
+                long reverseLongTime = (long)(DateSliderSelectionEnd * TimeSpan.TicksPerSecond);
                 return new DateTime(reverseLongTime, Project.ActiveProject.RecordsEndDate.Kind).ToString("yyyy-MM-dd");
             }
         }

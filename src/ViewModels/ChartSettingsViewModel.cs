@@ -109,11 +109,11 @@ namespace IxleDex.ViewModels
 
             #region Date/Time settings
             //Done that way so that the current time window is included in the data returned by the query 
-            DateSliderMinimum = Utilities.Date.DateWithMinTimeForDay(Project.ActiveProject.RecordsStartDate).Ticks / 10000000d;
-            DateSliderMaximum = Utilities.Date.DateWithMaxTimeForDay(Project.ActiveProject.RecordsEndDate).Ticks / 10000000d;  // the slider takes values in seconds, not ticks
+            DateSliderMinimum = Utilities.Date.DateWithMinTimeForDay(Project.ActiveProject.RecordsStartDate).Ticks / (double)TimeSpan.TicksPerSecond;
+            DateSliderMaximum = Utilities.Date.DateWithMaxTimeForDay(Project.ActiveProject.RecordsEndDate).Ticks / (double)TimeSpan.TicksPerSecond;  // the slider takes values in seconds, not ticks
 
-            DateSliderSelectionStart = Project.ActiveProject.ChartSettings.ActiveStartDate.Ticks / 10000000d; //this part is the times
-            DateSliderSelectionEnd = (Project.ActiveProject.ChartSettings.ActiveEndDate.Ticks / 10000000d) + 1;     //this part is the times
+            DateSliderSelectionStart = Project.ActiveProject.ChartSettings.ActiveStartDate.Ticks / (double)TimeSpan.TicksPerSecond; //this part is the times
+            DateSliderSelectionEnd = (Project.ActiveProject.ChartSettings.ActiveEndDate.Ticks / (double)TimeSpan.TicksPerSecond) + 1;     //this part is the times
 
             ActiveTimeGroup = Project.ActiveProject.ChartSettings.ActiveTimeGroup;
 
@@ -325,7 +325,7 @@ namespace IxleDex.ViewModels
                 Project.ActiveProject.ChartVCBSNeedsUpdate = true;
                 Project.ActiveProject.ChartPBSNeedsUpdate = true;
                 // Convert back into a date time
-                DateTime newSelectionStart = new DateTime((long)(DateSliderSelectionStart * 10000000), Project.ActiveProject.RecordsStartDate.Kind);
+                DateTime newSelectionStart = new DateTime((long)(DateSliderSelectionStart * TimeSpan.TicksPerSecond), Project.ActiveProject.RecordsStartDate.Kind);
                 Project.ActiveProject.ChartSettings.SetActiveStartDate(newSelectionStart);
             }
             #endregion
@@ -335,7 +335,7 @@ namespace IxleDex.ViewModels
                 Project.ActiveProject.ChartVCBSNeedsUpdate = true;
                 Project.ActiveProject.ChartPBSNeedsUpdate = true;
                 // Convert back into a date time
-                DateTime newSelectionEnd = new DateTime((long)((DateSliderSelectionEnd - 1) * 10000000), Project.ActiveProject.RecordsEndDate.Kind);
+                DateTime newSelectionEnd = new DateTime((long)((DateSliderSelectionEnd - 1) * TimeSpan.TicksPerSecond), Project.ActiveProject.RecordsEndDate.Kind);
                 Project.ActiveProject.ChartSettings.SetActiveEndDate(newSelectionEnd);
             }
             #endregion

@@ -13,8 +13,8 @@ namespace IxleDex.ViewModels
     {
         public ExportRawTrafficViewModel()
         {
-            DateSliderMinimum = Date.DateWithMinTimeForDay(ActiveProject.RecordsStartDate).Ticks / 1e7;
-            DateSliderMaximum = Date.DateWithMaxTimeForDay(ActiveProject.RecordsEndDate).Ticks / 1e7;
+            DateSliderMinimum = Date.DateWithMinTimeForDay(ActiveProject.RecordsStartDate).Ticks / (double)TimeSpan.TicksPerSecond;
+            DateSliderMaximum = Date.DateWithMaxTimeForDay(ActiveProject.RecordsEndDate).Ticks / (double)TimeSpan.TicksPerSecond;
 
             DateSliderSelectionStart = DateSliderMinimum;
             DateSliderSelectionEnd = DateSliderMaximum;
@@ -87,7 +87,7 @@ namespace IxleDex.ViewModels
             get { return _dateSliderSelectionStart; }
             set
             {
-                Log.Info((new DateTime((long)(value * 1e7), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd"));
+                Log.Info((new DateTime((long)(value * TimeSpan.TicksPerSecond), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd"));
                 if (value == DateSliderSelectionEnd + 1)
                 {
                     _dateSliderSelectionStart = DateSliderSelectionEnd - 86399;
@@ -96,7 +96,7 @@ namespace IxleDex.ViewModels
                 {
                     _dateSliderSelectionStart = value;
                 }
-                Log.Info((new DateTime((long)(_dateSliderSelectionStart * 1e7), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd"));
+                Log.Info((new DateTime((long)(_dateSliderSelectionStart * TimeSpan.TicksPerSecond), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd"));
                 NotifyOfPropertyChange(() => DateSliderSelectionStart);
                 NotifyOfPropertyChange(() => DateSliderSelectionStartAsDateString);
                 NotifyOfPropertyChange(() => CanMaximizeDateSlider);
@@ -107,7 +107,7 @@ namespace IxleDex.ViewModels
         {
             get
             {
-                return (new DateTime((long)(DateSliderSelectionStart * 1e7), ActiveProject.RecordsStartDate.Kind)).ToString("yyyy-MM-dd");
+                return (new DateTime((long)(DateSliderSelectionStart * TimeSpan.TicksPerSecond), ActiveProject.RecordsStartDate.Kind)).ToString("yyyy-MM-dd");
             }
         }
 
@@ -136,7 +136,7 @@ namespace IxleDex.ViewModels
         {
             get
             {
-                return (new DateTime((long)(DateSliderSelectionEnd * 1e7), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd");
+                return (new DateTime((long)(DateSliderSelectionEnd * TimeSpan.TicksPerSecond), ActiveProject.RecordsEndDate.Kind)).ToString("yyyy-MM-dd");
             }
         }
 
@@ -260,8 +260,8 @@ namespace IxleDex.ViewModels
         {
             // Build limit structure to pass to the export function
             bool settingsLimited = false;
-            DateTime startDate = new DateTime((long)(DateSliderSelectionStart * 1e7), ActiveProject.RecordsStartDate.Kind);
-            DateTime endDate = new DateTime((long)(DateSliderSelectionEnd * 1e7), ActiveProject.RecordsEndDate.Kind);
+            DateTime startDate = new DateTime((long)(DateSliderSelectionStart * TimeSpan.TicksPerSecond), ActiveProject.RecordsStartDate.Kind);
+            DateTime endDate = new DateTime((long)(DateSliderSelectionEnd * TimeSpan.TicksPerSecond), ActiveProject.RecordsEndDate.Kind);
             if (CanMaximizeDateSlider)
             {
                 settingsLimited = true;
